@@ -1,0 +1,25 @@
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter
+		, AllowMultiple = false
+		, Inherited = false
+	)]
+	internal sealed partial class NullableAttribute : Attribute
+    {
+        /// <summary>
+        /// A single byte is stored as a one-element flag array.
+        /// </summary>
+        public NullableAttribute(byte c)
+        {
+            NullableFlags = new[] { c };
+        }
+
+        /// <summary>
+        /// The given array is kept as passed, not copied.
+        /// </summary>
+        public NullableAttribute(byte[] c)
+        {
+            NullableFlags = c;
+        }
+    }
+}
