@@ -23,9 +23,10 @@ namespace Plugin
         {
             base.ConfigureRequestContainer(container, context);
 
+            // The logger goes first: AddIiko logs through it when the pin is refused.
+            container.Register(_logger);
             // Registrations run per request, so AddIiko re-authenticates by pin on each request.
             container.AddIiko();
-            container.Register(_logger);
             // Scans this assembly for *Service types, so new services are picked up by name
             // without extra registration.
             container.RegisterServices(Assembly.GetExecutingAssembly());

@@ -49,7 +49,7 @@ namespace Plugin.App.Services
         {
             var retryPolicy = Policy
                 .HandleResult<T>(r => !r.Success)
-                .Retry(retryCount, (result, retryAttempt) => _logger.Information("Попытка {RetryAttempt} выполнить метод не удалась, ошибка: {ErrorMessage}", retryAttempt, nameof(functionToExecute), result.Result?.ErrorMessage));
+                .Retry(retryCount, (result, retryAttempt) => _logger.Information("Попытка {RetryAttempt} выполнить метод не удалась, ошибка: {ErrorMessage}", retryAttempt, result.Result?.ErrorMessage));
 
             return retryPolicy.Execute(functionToExecute);
         }
@@ -473,12 +473,11 @@ namespace Plugin.App.Services
                 "1444"
             };
             
-            // A new random index is drawn for each product tested, so each product is compared
-            // with a code that may differ from the one used for the previous product. The result
-            // is null if no product matches.
+            // One code is drawn at random; the result is null if no product has it.
+            var code = codes[new Random().Next(0, codes.Count)];
             return
                 _operationService.GetActiveProducts().FirstOrDefault(prod =>
-                    prod.FastCode == codes[new Random().Next(0, codes.Count)]);
+                    prod.FastCode == code);
         }
 
         /// <summary>
@@ -501,7 +500,7 @@ namespace Plugin.App.Services
         
         private void LogRetryAttempt<T>(DelegateResult<T> result, int retryAttempt) where T : BaseResponse
         {
-            _logger.Information("Попытка {RetryAttempt} выполнить метод не удалась, ошибка: {ErrorMessage}", retryAttempt, "functionToExecute", result.Result?.ErrorMessage);
+            _logger.Information("Попытка {RetryAttempt} выполнить метод не удалась, ошибка: {ErrorMessage}", retryAttempt, result.Result?.ErrorMessage);
         }
     }
 }

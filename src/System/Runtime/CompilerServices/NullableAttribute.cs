@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices
 	)]
 	internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// A single byte is stored as a one-element flag array.
         /// </summary>
