@@ -242,7 +242,7 @@ namespace Resto.Front.Api
         public void PrintOrderItems(IOrder order, IEnumerable<IOrderCookingItem> items, ICredentials credentials)
         {
             Find(order, credentials).PrintTime = DateTime.Now;
-            _kitchenOrders.Add(new KitchenOrder { BaseOrderId = order.Id, Items = items.Select(item => new KitchenOrderItem { Name = item.Id.ToString(), OrderItem = item }).ToList() });
+            _kitchenOrders.Add(new KitchenOrder { BaseOrderId = order.Id, Items = items.Select(item => new KitchenOrderItem { OrderItem = item }).ToList() });
         }
 
         public void ChangeKitchenOrderItemsProcessingStatus(KitchenOrder kitchenOrder, IEnumerable<KitchenOrderItem> items, IEnumerable<IKitchenOrderModifierItem> modifiers, KitchenOrderItemProcessingStatus status)
