@@ -332,7 +332,7 @@ namespace Resto.Front.Api
         private static IEnumerable<IGrouping<string, OrderProductItem>> ByCashRegister(Order order)
             => order.ItemList.OfType<OrderProductItem>().GroupBy(item => item.Product.CashRegister);
 
-        private Order Find(IOrder order) => _orders.First(found => found.Id == order.Id);
+        private Order Find(IOrder order) => (Order)GetOrderById(order.Id);
 
         private Order Find(IOrder order, ICredentials credentials)
         {
