@@ -20,8 +20,8 @@ namespace Plugin
     public sealed class EntryPoint : Resto.Front.Api.IFrontPlugin
     {
         /// <summary>
-        /// Stays null if construction throws; Dispose then logs the resulting errors instead of
-        /// crashing.
+        /// Stays null if construction throws before Build; Dispose then logs the resulting errors
+        /// instead of crashing.
         /// </summary>
         private readonly Autofac.IContainer _container;
         private readonly Plugin.Sdk.V8.Interfaces.IFrontPlugin _frontPlugin;
@@ -57,7 +57,10 @@ namespace Plugin
                         .RegisterScreens(assembly)
                         .RegisterServices(assembly)
                         .AddPluginConfigurations(_frontPlugin)
-                        .Build()
+                        .Build();
+                // Assigned before the steps below, so Dispose still disposes it if one of them
+                // throws.
+                _container
                         .SetContainerToLocator(Plugin.Sdk.V8.Wpf.PluginContext.SetContainer)
                         .SetReactiveLifetimeScope()
                         .CreateAllWithPrecreationAttribute()

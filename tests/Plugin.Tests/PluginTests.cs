@@ -44,6 +44,10 @@ namespace Plugin.Tests
                 Assert.Equal(new[] { "Steak" }, order["Items"].Select(item => (string)item["Name"]));
                 Assert.Equal(new[] { 1, 2 }, order["Tables"].Select(table => (int)table["Number"]));
                 Assert.Equal("Bar", (string)Create("?is_split=true")["Items"][1]["Product"]["CashRegister"]);
+
+                // Without the retries of the route, every split create must find a bar product.
+                var service = new RequestContainer().Build().Resolve<IOrderService>();
+                Assert.All(Enumerable.Range(0, 20), _ => Assert.True(service.TryCreateRandomOrder(true).Success));
             }
         }
 

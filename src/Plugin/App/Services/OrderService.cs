@@ -244,8 +244,11 @@ namespace Plugin.App.Services
                 
                 PayHallOrder(order);
             }
-            catch (ArgumentOutOfRangeException)
+            catch (ArgumentOutOfRangeException ex)
             {
+                response.Success = false;
+                response.ErrorMessage += ex.Message + "; ";
+                _logger.Error(ex, "Ошибка при удалении заказа {Number}:{Id}: {ErrorMessage}", order.Number, order.Id, ex.Message);
             }
             catch (EntityAlreadyInUseException)
             {
@@ -428,17 +431,17 @@ namespace Plugin.App.Services
         {
             var rnd = new Random();
             // Each attempt searches clients by one random letter from this set and takes the first
-            // match that has at least one phone.
+            // match that has a main phone.
             const string chars = "abcdefghijklmnopqrstuvwyz";
             IClient client = null;
 
-            // At most ten searches are made; if none finds a client with a phone, null is
+            // At most ten searches are made; if none finds a client with a main phone, null is
             // returned.
             for (var i = 0; i < 10; i++)
             {
                 client = 
                     _operationService.SearchClients(chars.ElementAt(rnd.Next(0, chars.Length)).ToString(), _credentials, SearchType.ContainsAll, ClientFields.All)
-                .FirstOrDefault(c => c.Phones.Any());
+                .FirstOrDefault(c => c.Phones.Any(p => p.IsMain));
                 
                 if (client != null)
                     break;
