@@ -18,7 +18,7 @@ namespace Plugin.App.Server
     {
         private const string UriString = "http://localhost:80";
 
-        private Nancy.Hosting.Self.NancyHost Host;
+        private Nancy.Hosting.Self.NancyHost _host;
 
         private readonly ILogger _logger;
         private readonly Nancy.Bootstrapper.INancyBootstrapper _bootstrapper;
@@ -35,15 +35,15 @@ namespace Plugin.App.Server
             {
                 // Lets Nancy create the URL reservation itself, so the service can bind without a
                 // reservation made beforehand.
-                var c = new Nancy.Hosting.Self.HostConfiguration()
+                var configuration = new Nancy.Hosting.Self.HostConfiguration()
                 {
                     UrlReservations =
                     {
                         CreateAutomatically = true
                     }
                 };
-                Host = new Nancy.Hosting.Self.NancyHost(new Uri(UriString), _bootstrapper, c);
-                Host.Start();
+                _host = new Nancy.Hosting.Self.NancyHost(new Uri(UriString), _bootstrapper, configuration);
+                _host.Start();
                 _logger.Information("Server started on {Uri}", UriString);
             }
             catch (Exception e)
@@ -53,15 +53,15 @@ namespace Plugin.App.Server
         }
 
         /// <summary>
-        /// Any error is swallowed, including the one thrown when StartServer failed and Host is
+        /// Any error is swallowed, including the one thrown when StartServer failed and _host is
         /// still null.
         /// </summary>
         public void StopServer()
         {
             try
             {
-                Host.Stop();
-                Host.Dispose();
+                _host.Stop();
+                _host.Dispose();
             }
             catch (Exception)
             {
