@@ -11,17 +11,17 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// A single byte is stored as a one-element flag array.
         /// </summary>
-        public NullableAttribute(byte c)
+        public NullableAttribute(byte flag)
         {
-            NullableFlags = new[] { c };
+            NullableFlags = new[] { flag };
         }
 
         /// <summary>
         /// The given array is kept as passed, not copied.
         /// </summary>
-        public NullableAttribute(byte[] c)
+        public NullableAttribute(byte[] flags)
         {
-            NullableFlags = c;
+            NullableFlags = flags;
         }
     }
 }
