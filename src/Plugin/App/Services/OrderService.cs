@@ -108,8 +108,8 @@ namespace Plugin.App.Services
                 // terminal group.
                 var terminalGroupsRestaurantSection = _operationService.GetTerminalsGroupRestaurantSections(_operationService.GetHostTerminalsGroup()).FirstOrDefault();
                 var tables = _operationService.GetTables().Where(i => i.RestaurantSection == terminalGroupsRestaurantSection).ToList();
-                var orderstub = editSession.CreateOrder(tables, null, false, _operationService.GetCurrentUser());
-                AddRandomProduct(orderstub, editSession, isSplit);
+                var orderStub = editSession.CreateOrder(tables, null, false, _operationService.GetCurrentUser());
+                AddRandomProduct(orderStub, editSession, isSplit);
                 var submittedEntities = _operationService.SubmitChanges(editSession, _credentials);
                 
                 _logger.Information("Создан рандомный заказ");
@@ -117,7 +117,7 @@ namespace Plugin.App.Services
                 return new CreateResponse
                 {
                     Success = true, 
-                    Order = _operationService.GetOrderById(submittedEntities.Get(orderstub).Id)
+                    Order = _operationService.GetOrderById(submittedEntities.Get(orderStub).Id)
                 };
             }
             catch (EntityAlreadyInUseException)
