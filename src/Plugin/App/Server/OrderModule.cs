@@ -39,7 +39,7 @@ namespace Plugin.App.Server
         {
             _logger.Information("[{Method}] {Url}", this.Request.Method, this.Request.Url);
             
-            CreateResponse orderResponse = new CreateResponse();
+            CreateResponse orderResponse;
 
             // Query defaults: gen_type "r", order_type "h", is_split false; e.g. POST
             // /create?order_type=d&is_split=true makes a split delivery order.
